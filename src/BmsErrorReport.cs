@@ -104,6 +104,18 @@ namespace Expand.Logging
                 Err.Configuration.ReportPreProcessor = report =>
                 {
                     {
+                        // Handlers see the report's id and may set what goes onto it; null changes nothing.
+                        BmsErrorReportBeforeSendArgs Args = new BmsErrorReportBeforeSendArgs(report.ReportId);
+                        BeforeSend?.Invoke(null, Args);
+                        report.EnvironmentName = Args.Environment ?? report.EnvironmentName;
+                        foreach (var Fact in Args.QuickFacts ?? new Dictionary<string, string>())
+                        {
+                            report.AddQuickFact(Fact.Key, Fact.Value);
+                        }
+                        foreach (var Property in Args.HighlightedProperties ?? new Dictionary<string, string>())
+                        {
+                            report.HighlightedProperties[Property.Key] = Property.Value;
+                        }
                     }
                 }
                 ;

@@ -113,6 +113,7 @@ namespace Coderr.Client.Contracts
         public List<ContextCollectionDTO> ContextCollections { get; } = new List<ContextCollectionDTO>();
         public List<string> HighlightedCollections { get; } = new List<string>();
         public Dictionary<string, string> QuickFacts { get; } = new Dictionary<string, string>();
+        public Dictionary<string, string> HighlightedProperties { get; } = new Dictionary<string, string>();
 
         public void AddHighlightedCollection(string name)
         {

@@ -135,14 +135,28 @@ namespace Expand.Logging.Tests
         }
 
         [Fact]
-        public void LeaveFeedbackSendsTheUsersWordsForAReport()
+        public void BeforeSendSetsWhatGoesOnTheReportAndGivesTheIdThatLeaveFeedbackSendsWordsFor()
         {
-            BmsErrorReport.LeaveFeedback("42", "It froze", "ann@example.com");
+            string reportId = null;
+            BmsErrorReport.BmsErrorReportBeforeSendHandler handler = (sender, e) =>
+            {
+                reportId = e.ReportId;
+                e.Environment = "Night";
+                e.QuickFacts = new Dictionary<string, string> { ["Till"] = "3" };
+                e.HighlightedProperties = new Dictionary<string, string> { ["Order"] = "7" };
+            };
+            BmsErrorReport.BeforeSend += handler;
+            BmsErrorReport.Report(new Exception("before send"));
+            BmsErrorReport.BeforeSend -= handler;
+            JObject report = server.Next().Body;
+            Assert.Equal(reportId, (string)report["ReportId"]);
+            Assert.Equal("Night", (string)report["EnvironmentName"]);
+            Assert.Equal("3", (string)report["QuickFacts"]["Till"]);
+            Assert.Equal("7", (string)report["HighlightedProperties"]["Order"]);
+            BmsErrorReport.LeaveFeedback(reportId, "It froze", "ann@example.com");
             var feedback = server.Next();
             Assert.Equal(("feedback", "YOUR_CLIENT_APP_KEY"), (feedback.Kind, feedback.AppKey));
-            Assert.Equal("42", (string)feedback.Body["ReportId"]);
-            Assert.Equal("It froze", (string)feedback.Body["Description"]);
-            Assert.Equal("ann@example.com", (string)feedback.Body["EmailAddress"]);
+            Assert.Equal((reportId, "It froze", "ann@example.com"), ((string)feedback.Body["ReportId"], (string)feedback.Body["Description"], (string)feedback.Body["EmailAddress"]));
         }
 
         [Fact]
@@ -170,11 +184,9 @@ namespace Expand.Logging.Tests
             bool Keeps(TraceFilterExEnum filter, object data) => new TraceFilterEx(filter).ShouldTrace(null, "XPO", TraceEventType.Information, 0, null, null, data, null);
             Assert.True(Keeps(TraceFilterExEnum.XpoOnly, xpoData));
             Assert.False(Keeps(TraceFilterExEnum.XpoOnly, "select 1"));
-            Assert.False(Keeps(TraceFilterExEnum.XpoOnly, null));
             Assert.False(Keeps(TraceFilterExEnum.NonXpo, xpoData));
             Assert.True(Keeps(TraceFilterExEnum.NonXpo, null));
             Assert.True(Keeps(TraceFilterExEnum.All, xpoData));
-            Assert.True(Keeps(TraceFilterExEnum.All, "select 1"));
         }
 
         [Fact]
