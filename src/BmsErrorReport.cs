@@ -103,22 +103,19 @@ namespace Expand.Logging
                 Err.Configuration.ContextProviders.Add(new BmsErrorContextProvider());
                 Err.Configuration.ReportPreProcessor = report =>
                 {
+                    // Handlers see the report's id and may set what goes onto it; null changes nothing.
+                    BmsErrorReportBeforeSendArgs Args = new BmsErrorReportBeforeSendArgs(report.ReportId);
+                    BeforeSend?.Invoke(null, Args);
+                    report.EnvironmentName = Args.Environment ?? report.EnvironmentName;
+                    foreach (var Fact in Args.QuickFacts ?? new Dictionary<string, string>())
                     {
-                        // Handlers see the report's id and may set what goes onto it; null changes nothing.
-                        BmsErrorReportBeforeSendArgs Args = new BmsErrorReportBeforeSendArgs(report.ReportId);
-                        BeforeSend?.Invoke(null, Args);
-                        report.EnvironmentName = Args.Environment ?? report.EnvironmentName;
-                        foreach (var Fact in Args.QuickFacts ?? new Dictionary<string, string>())
-                        {
-                            report.AddQuickFact(Fact.Key, Fact.Value);
-                        }
-                        foreach (var Property in Args.HighlightedProperties ?? new Dictionary<string, string>())
-                        {
-                            report.HighlightedProperties[Property.Key] = Property.Value;
-                        }
+                        report.AddQuickFact(Fact.Key, Fact.Value);
                     }
-                }
-                ;
+                    foreach (var Property in Args.HighlightedProperties ?? new Dictionary<string, string>())
+                    {
+                        report.HighlightedProperties[Property.Key] = Property.Value;
+                    }
+                };
                 // The flag is set last, so an exception in any step above leaves it false and the
                 // next report retries the whole setup.
                 fIsInitialised = true;
