@@ -93,7 +93,6 @@ namespace Expand.Logging
                     {
                         Err.Configuration.EnvironmentName = "Client";
                     }
-                    AppType = BmsErrorReport.AppTypeEnum.Client;
                 }
                 // Throws KeyNotFoundException if AppKeys has no entry for the app type.
                 AppKeyData KeyData = AppKeys[AppType];
