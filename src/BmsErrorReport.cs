@@ -26,7 +26,7 @@ namespace Expand.Logging
             // Initialise runs first so the reporting credentials and context provider exist before
             // WinForms exceptions are hooked.
             Initialise(AppType);
-           Err.Configuration.CatchWinFormsExceptions(); // Catch unhandled exceptions on winforms
+            Err.Configuration.CatchWinFormsExceptions(); // Catch unhandled exceptions on winforms
             // Server apps skip screenshots and the email and details prompts.
             if (AppType != AppTypeEnum.Server)
             {
